@@ -56,7 +56,7 @@ public sealed class Plugin : BaseUnityPlugin
         {
             // Undoing any patches already applied leaves the game unpatched rather than half
             // patched.
-            harmony.UnpatchSelf();
+            harmony.UnpatchAll(harmony.Id);
             Instance = null;
             Logger.LogError($"Patches could not be installed; vanilla behavior retained. {exception}");
         }
@@ -64,7 +64,7 @@ public sealed class Plugin : BaseUnityPlugin
 
     private void OnDestroy()
     {
-        harmony?.UnpatchSelf();
+        harmony?.UnpatchAll(harmony.Id);
         if (Instance == this)
         {
             Instance = null;
