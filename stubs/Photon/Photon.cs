@@ -53,7 +53,7 @@ namespace Photon.Realtime
 
 namespace Photon.Pun
 {
-    public enum RpcTarget { All, Others }
+    public enum RpcTarget { All }
 
     public static class PhotonNetwork
     {
@@ -143,10 +143,13 @@ namespace Photon.Pun
             else PhotonNetwork.RoomRpcs.Add(methodName);
         }
 
+        /// <summary>
+        /// To all: runs here and is handed to the room.
+        /// </summary>
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
-            if (target == RpcTarget.All) Run(methodName, parameters);
-            if (PhotonNetwork.InRoom) PhotonNetwork.RoomRpcs.Add(methodName);
+            Run(methodName, parameters);
+            PhotonNetwork.RoomRpcs.Add(methodName);
         }
 
         private void Run(string methodName, object[] parameters)

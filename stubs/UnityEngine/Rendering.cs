@@ -101,8 +101,7 @@ public sealed class Material : Object
 {
     private readonly Dictionary<string, object> properties;
     private readonly HashSet<string> keywords;
-
-    public Shader shader { get; }
+    private readonly Shader shader;
 
     public Material(Shader shader)
     {
