@@ -26,6 +26,7 @@ public class LobbyTests
         Assert.Equal(Color.black, start.fontSharedMaterial.GetColor("_GlowColor"));
         var icon = button.GetComponentsInChildren<Image>().Single(image => image.sprite);
         Assert.Equal("Discord icon", icon.sprite.name);
+        Assert.Equal(0f, button.GetComponent<Image>().color.a);
 
         button.onClick.Invoke();
         Assert.Contains("Opening URL: https://community.example/invite", log.ToString());

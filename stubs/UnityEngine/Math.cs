@@ -147,6 +147,7 @@ public struct Color
 
     public static Color white => new(1f, 1f, 1f);
     public static Color black => new(0f, 0f, 0f);
+    public static Color clear => new(0f, 0f, 0f, 0f);
 
     public static Color operator *(Color c, float d) => new(c.r * d, c.g * d, c.b * d, c.a * d);
     public static bool operator ==(Color x, Color y) =>

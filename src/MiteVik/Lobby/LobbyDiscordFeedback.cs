@@ -99,6 +99,7 @@ internal static class LobbyDiscordFeedback
 
             RectTransform button = CreateChild(row, "Discord feedback button");
             Image background = button.gameObject.AddComponent<Image>();
+            background.color = Color.clear;
             background.raycastTarget = false;
             Button button_ = button.gameObject.AddComponent<Button>();
             button_.targetGraphic = background;
