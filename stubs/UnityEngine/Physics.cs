@@ -222,7 +222,7 @@ internal readonly struct Geometry
         this.kind = kind; this.center = center; this.rotation = rotation; this.half = half; this.radius = radius;
     }
 
-    private Vector3 Axis => rotation * Vector3.up * half.y;
+    internal Vector3 Axis => rotation * Vector3.up * half.y;
 
     internal Bounds Bounds()
     {
@@ -365,7 +365,7 @@ public static class Physics
         if (capsule.kind != Geometry.Kind.Capsule || other.kind == Geometry.Kind.Capsule) return false;
         // The gap from the segment to a convex shape is convex along it, so a ternary search
         // finds the segment point nearest the other shape.
-        Vector3 axis = capsule.rotation * Vector3.up * capsule.half.y;
+        Vector3 axis = capsule.Axis;
         Vector3 Point(float t) => capsule.center + axis * t;
         float Gap(float t) => other.kind == Geometry.Kind.Sphere
             ? (Point(t) - other.center).magnitude - other.radius : (Point(t) - other.Closest(Point(t))).magnitude;
