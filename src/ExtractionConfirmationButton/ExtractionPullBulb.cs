@@ -129,9 +129,9 @@ internal sealed class BulbNetwork : MonoBehaviour, IOnEventCallback
             case Message.Move:
                 // Each message is applied only when its body has exactly the expected length and
                 // element types.
-                if (body.Length == 2 && body[1] is Vector3 movement)
+                if (body.Length == 2 && body[1] is Vector3 newAim)
                 {
-                    bulb.MoveRemote(message.Sender, movement);
+                    bulb.MoveRemote(message.Sender, newAim);
                 }
                 break;
             case Message.End:
@@ -364,16 +364,16 @@ internal sealed class LampCable
         float chord = Vector3.Distance(anchor, socket);
         // Slack is the deployed length beyond the straight distance. Flex eases from 0 at 0.015
         // slack to 1 at 0.18, so 0.0975 slack gives 0.5.
-        float stretch = Mathf.Max(0f, deployedLength - chord);
+        float slack = Mathf.Max(0f, deployedLength - chord);
         float flex = Mathf.SmoothStep(0f, 1f,
-            Mathf.InverseLerp(0.015f, 0.18f, stretch));
+            Mathf.InverseLerp(0.015f, 0.18f, slack));
         // Interior points and their previous positions move by a blend of both ends' motion, so
         // moving ends carry the cable along without adding velocity.
-        Vector3 delta0 = anchor - nodes[0];
-        Vector3 delta1 = socket - nodes[Segments];
+        Vector3 anchorShift = anchor - nodes[0];
+        Vector3 socketShift = socket - nodes[Segments];
         for (int i = 1; i < Segments; i++)
         {
-            Vector3 correction = Vector3.Lerp(delta0, delta1, i / (float)Segments);
+            Vector3 correction = Vector3.Lerp(anchorShift, socketShift, i / (float)Segments);
             nodes[i] += correction;
             previous[i] += correction;
         }
@@ -383,7 +383,7 @@ internal sealed class LampCable
         {
             // With flex 0 the rest length is the straight distance over 28 segments, which keeps
             // the cable taut.
-            float segmentLength = (chord + stretch * flex) / Segments;
+            float segmentLength = (chord + slack * flex) / Segments;
             Simulate(anchor, socket, segmentLength, frame, flex);
         }
         ItemPush = reactToItems ? ResolveItemContacts() : Vector3.zero;
@@ -484,7 +484,7 @@ internal sealed class LampCable
         float retention = Mathf.Exp(-2.2f * stepDelta);
         // How strongly each sub-step pulls points toward the straight line: 0 at flex 1, and about
         // 0.29 at flex 0 with a 0.01 s step.
-        float anchor_ = 1f - Mathf.Exp(-34f * (1f - flex) * stepDelta);
+        float straightening = 1f - Mathf.Exp(-34f * (1f - flex) * stepDelta);
         // Scaled by flex so a taut cable gets no sag force; it includes a small +x component.
         Vector3 gravity = (Vector3.down * 9.81f + Vector3.right * 0.8f) * flex;
 
@@ -529,12 +529,12 @@ internal sealed class LampCable
                 }
             }
             // After the constraint passes, interior points and their previous positions blend
-            // toward the straight line by anchor_.
+            // toward the straight line by straightening.
             for (int i = 1; i < Segments; i++)
             {
                 Vector3 target = Vector3.Lerp(anchor, socket, i / (float)Segments);
-                nodes[i] = Vector3.Lerp(nodes[i], target, anchor_);
-                previous[i] = Vector3.Lerp(previous[i], target, anchor_);
+                nodes[i] = Vector3.Lerp(nodes[i], target, straightening);
+                previous[i] = Vector3.Lerp(previous[i], target, straightening);
             }
         }
     }

@@ -20,9 +20,9 @@ sealed class SuspendedBulb : MonoBehaviour
     /// Caps the grab pull; at 55 per metre it is reached at about 0.47 m of offset.
     /// </summary>
     private const float MaxGrabAcceleration = 26f;
-    private Rigidbody body = null!;
-    private SphereCollider glass = null!;
-    private ConfigurableJoint tether = null!;
+    private Rigidbody body;
+    private SphereCollider glass;
+    private ConfigurableJoint tether;
     private Vector3? grabTarget;
     private float targetLength;
     private float stretch;
@@ -133,7 +133,7 @@ sealed class SuspendedBulb : MonoBehaviour
         Vector3 swing = Vector3.ProjectOnPlane(body.position - tether.connectedAnchor, Vector3.up);
         Vector3 swingSpeed = Vector3.ProjectOnPlane(body.linearVelocity, Vector3.up);
         // Pulls the bulb back under the anchor with damping, capped at 1.8.
-        Vector3 lengthCorrection = Vector3.ClampMagnitude(-0.75f * swing - 0.45f * swingSpeed, 1.8f);
+        Vector3 centering = Vector3.ClampMagnitude(-0.75f * swing - 0.45f * swingSpeed, 1.8f);
         Vector3 collisionSway = Vector3.zero;
         if (touched)
         {
@@ -142,7 +142,7 @@ sealed class SuspendedBulb : MonoBehaviour
             swayAngle = Mathf.Repeat(swayAngle + step * 0.65f, Mathf.PI * 2f);
             collisionSway = new Vector3(Mathf.Sin(swayAngle), 0f, Mathf.Cos(swayAngle) * 0.65f) * 0.095f;
         }
-        body.AddForce(lengthCorrection + collisionSway + cableAcceleration, ForceMode.Acceleration);
+        body.AddForce(centering + collisionSway + cableAcceleration, ForceMode.Acceleration);
     }
 
     internal bool IsCollider(Collider collider) => collider == glass;
