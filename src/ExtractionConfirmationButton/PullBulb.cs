@@ -22,7 +22,7 @@ namespace ExtractionConfirmationButton;
 internal sealed class PullBulb : MonoBehaviour
 {
     /// <summary>
-    /// Phases travel as their int value in snapshots, and ReceiveSnapshot accepts only 0 to 10.
+    /// Phases travel as their int value in snapshots, and ReceiveSnapshot accepts only 0 to Dropping.
     /// Reordering members changes what a received number means, and adding one needs that range
     /// check widened.
     /// </summary>
@@ -36,7 +36,7 @@ internal sealed class PullBulb : MonoBehaviour
     static readonly AccessTools.FieldRef<ExtractionPoint, bool> IsShop = AccessTools.FieldRefAccess<ExtractionPoint, bool>("isShop");
     static readonly AccessTools.FieldRef<ExtractionPoint, bool> SettingState = AccessTools.FieldRefAccess<ExtractionPoint, bool>("settingState");
     static readonly AccessTools.FieldRef<ExtractionPoint, bool> GoalFetched = AccessTools.FieldRefAccess<ExtractionPoint, bool>("haulGoalFetched");
-    static readonly AccessTools.FieldRef<ExtractionPoint, int> Haul = AccessTools.FieldRefAccess<ExtractionPoint, int>("haulCurrent");
+    static readonly AccessTools.FieldRef<ExtractionPoint, int> HaulCurrent = AccessTools.FieldRefAccess<ExtractionPoint, int>("haulCurrent");
     static readonly AccessTools.FieldRef<ExtractionPoint, float> TubeRaised = AccessTools.FieldRefAccess<ExtractionPoint, float>("tubeSlamDownEval");
     static readonly AccessTools.FieldRef<PlayerAvatar, bool> PlayerDisabled = AccessTools.FieldRefAccess<PlayerAvatar, bool>("isDisabled");
     static readonly AccessTools.FieldRef<PlayerAvatar, bool> PlayerDead = AccessTools.FieldRefAccess<PlayerAvatar, bool>("deadSet");
@@ -185,11 +185,11 @@ internal sealed class PullBulb : MonoBehaviour
     /// </summary>
     static PullBulb Create(ExtractionPoint point, bool replica)
     {
-        var value = point.gameObject.AddComponent<PullBulb>();
-        value.point = point;
-        value.replica = replica;
-        try { value.BuildVisuals(); Bulbs.Add(value); return value; }
-        catch (Exception error) { Destroy(value); Plugin.Instance?.ReportPull($"Could not create the pull bulb in {point.name}: {error.Message}", true); return null; }
+        var bulb = point.gameObject.AddComponent<PullBulb>();
+        bulb.point = point;
+        bulb.replica = replica;
+        try { bulb.BuildVisuals(); Bulbs.Add(bulb); return bulb; }
+        catch (Exception error) { Destroy(bulb); Plugin.Instance?.ReportPull($"Could not create the pull bulb in {point.name}: {error.Message}", true); return null; }
     }
 
     /// <summary>
@@ -228,30 +228,30 @@ internal sealed class PullBulb : MonoBehaviour
     /// </summary>
     internal static void ReceiveSnapshot(ExtractionPoint point, object[] data)
     {
-        if (data.Length != 11 || data[1] is not bool enabled || data[2] is not bool ready || data[3] is not int rawPhase || rawPhase is < 0 or > 10 || data[4] is not bool done || data[5] is not int actor || data[6] is not Vector3 position || data[7] is not Quaternion rotation || data[8] is not float[] cable || data[9] is not int beam || data[10] is not Vector3 beamTarget || (enabled && cable.Length != 87)) return;
-        var value = point.GetComponent<PullBulb>();
-        if (!value && enabled && !IsShop(point)) value = Create(point, true);
-        if (!value || !value.replica || !value.visuals) return;
-        value.replicaCanGrab = enabled && ready;
-        value.phase = (Phase)rawPhase;
-        value.finished = done;
-        value.remoteActor = actor;
-        value.replicaPosition = position;
-        value.replicaRotation = rotation;
-        value.replicaCable = enabled ? cable : null;
+        if (data.Length != 11 || data[1] is not bool enabled || data[2] is not bool ready || data[3] is not int rawPhase || rawPhase is < 0 or > (int)Phase.Dropping || data[4] is not bool done || data[5] is not int actor || data[6] is not Vector3 position || data[7] is not Quaternion rotation || data[8] is not float[] cable || data[9] is not int beam || data[10] is not Vector3 beamTarget || (enabled && cable.Length != LampCable.SnapshotSize)) return;
+        var bulb = point.GetComponent<PullBulb>();
+        if (!bulb && enabled && !IsShop(point)) bulb = Create(point, true);
+        if (!bulb || !bulb.replica || !bulb.visuals) return;
+        bulb.replicaCanGrab = enabled && ready;
+        bulb.phase = (Phase)rawPhase;
+        bulb.finished = done;
+        bulb.remoteActor = actor;
+        bulb.replicaPosition = position;
+        bulb.replicaRotation = rotation;
+        bulb.replicaCable = enabled ? cable : null;
         // When the beam's grabber changes, the smoothed beam jumps to the new target instead of
         // sliding from the old holder's grip.
-        if (value.replicaBeamView != beam) value.replicaBeamPosition = beamTarget;
-        value.replicaBeamView = enabled ? beam : 0;
-        value.replicaBeamTarget = beamTarget;
-        value.lastRemoteInput = Time.unscaledTime;
+        if (bulb.replicaBeamView != beam) bulb.replicaBeamPosition = beamTarget;
+        bulb.replicaBeamView = enabled ? beam : 0;
+        bulb.replicaBeamTarget = beamTarget;
+        bulb.lastRemoteInput = Time.unscaledTime;
         // On becoming visible, the lamp and cable snap to the pose so they do not ease in from a
         // stale position.
-        if (enabled && !value.visuals.activeSelf) { value.lamp.SetPositionAndRotation(position, rotation); value.cable.RenderSnapshot(cable, 1f); }
-        if (value.visuals.activeSelf != enabled) value.visuals.SetActive(enabled);
+        if (enabled && !bulb.visuals.activeSelf) { bulb.lamp.SetPositionAndRotation(position, rotation); bulb.cable.RenderSnapshot(cable, 1f); }
+        if (bulb.visuals.activeSelf != enabled) bulb.visuals.SetActive(enabled);
         // Colliders stay on while this guest still holds the bulb, even if the host no longer
         // reports Ready, so the local grab keeps its target.
-        value.SetGrabEnabled(value.replicaCanGrab || (enabled && value.puller));
+        bulb.SetGrabEnabled(bulb.replicaCanGrab || (enabled && bulb.puller));
     }
 
     /// <summary>
@@ -263,7 +263,7 @@ internal sealed class PullBulb : MonoBehaviour
     /// True once the goal is fetched and the haul meets it: a haul of 4000 against a goal of 4000
     /// passes, and 3999 does not.
     /// </summary>
-    static bool HasQuota(ExtractionPoint point) => GoalFetched(point) && Haul(point) >= point.haulGoal;
+    static bool HasQuota(ExtractionPoint point) => GoalFetched(point) && HaulCurrent(point) >= point.haulGoal;
     static bool PlayerCanPull(PhysGrabber grabber)
     {
         var player = grabber.playerAvatar;
@@ -718,11 +718,11 @@ internal sealed class PullBulb : MonoBehaviour
     /// </summary>
     static float RetractionTravel(float progress, float opening)
     {
-        float hold = opening * 0.36f, pivot = opening * 0.35f;
-        float head = Mathf.SmoothStep(0f, hold, Mathf.InverseLerp(0f, 0.21f, progress));
-        float crevice = Mathf.SmoothStep(0f, pivot, Mathf.InverseLerp(0.27f, 0.47f, progress));
-        float liberated = Mathf.SmoothStep(0f, 1f - hold - pivot, Mathf.InverseLerp(0.53f, 1f, progress));
-        return head + crevice + liberated;
+        float firstSpan = opening * 0.36f, secondSpan = opening * 0.35f;
+        float first = Mathf.SmoothStep(0f, firstSpan, Mathf.InverseLerp(0f, 0.21f, progress));
+        float second = Mathf.SmoothStep(0f, secondSpan, Mathf.InverseLerp(0.27f, 0.47f, progress));
+        float third = Mathf.SmoothStep(0f, 1f - firstSpan - secondSpan, Mathf.InverseLerp(0.53f, 1f, progress));
+        return first + second + third;
     }
     /// <summary>
     /// The cable resets straight from the anchor to the stowed socket, and physics starts there.
@@ -884,17 +884,17 @@ internal sealed class PullBulb : MonoBehaviour
     /// <summary>
     /// Every created material is tracked in ownedMaterials for destruction in OnDestroy.
     /// </summary>
-    Material NewMaterial(string shader, Color color) { var value = new Material(Shader.Find(shader)) { color = color }; ownedMaterials.Add(value); return value; }
+    Material NewMaterial(string shader, Color color) { var material = new Material(Shader.Find(shader)) { color = color }; ownedMaterials.Add(material); return material; }
     MeshRenderer AddPrimitive(PrimitiveType shape, Vector3 position, Vector3 scale, Material material)
     {
-        var value = GameObject.CreatePrimitive(shape);
-        value.transform.SetParent(lamp, false);
-        value.transform.localPosition = position;
-        value.transform.localScale = scale;
+        var primitive = GameObject.CreatePrimitive(shape);
+        primitive.transform.SetParent(lamp, false);
+        primitive.transform.localPosition = position;
+        primitive.transform.localScale = scale;
         // The collider is disabled at once because Destroy only takes effect at the end of the
         // frame.
-        var collider = value.GetComponent<Collider>(); collider.enabled = false; Destroy(collider);
-        var renderer = value.GetComponent<MeshRenderer>(); renderer.sharedMaterial = material; return renderer;
+        var collider = primitive.GetComponent<Collider>(); collider.enabled = false; Destroy(collider);
+        var renderer = primitive.GetComponent<MeshRenderer>(); renderer.sharedMaterial = material; return renderer;
     }
     /// <summary>
     /// Placed on the Ignore Raycast layer and disabled; CheckGrab tests it with its own
@@ -902,9 +902,9 @@ internal sealed class PullBulb : MonoBehaviour
     /// </summary>
     static BoxCollider NewTrigger(Transform parent, string name)
     {
-        var value = new GameObject(name) { layer = LayerMask.NameToLayer("Ignore Raycast") };
-        value.transform.SetParent(parent, false);
-        var collider = value.AddComponent<BoxCollider>();
+        var trigger = new GameObject(name) { layer = LayerMask.NameToLayer("Ignore Raycast") };
+        trigger.transform.SetParent(parent, false);
+        var collider = trigger.AddComponent<BoxCollider>();
         collider.isTrigger = true;
         collider.enabled = false;
         return collider;
