@@ -101,12 +101,12 @@ internal static class LobbyDiscordFeedback
             Image background = button.gameObject.AddComponent<Image>();
             background.color = Color.clear;
             background.raycastTarget = false;
-            Button button_ = button.gameObject.AddComponent<Button>();
-            button_.targetGraphic = background;
-            button_.transition = Selectable.Transition.None;
+            Button uiButton = button.gameObject.AddComponent<Button>();
+            uiButton.targetGraphic = background;
+            uiButton.transition = Selectable.Transition.None;
             // Navigation None keeps keyboard and controller navigation from landing on it.
-            button_.navigation = new Navigation { mode = Navigation.Mode.None };
-            button_.onClick.AddListener(() => Application.OpenURL(invite.AbsoluteUri));
+            uiButton.navigation = new Navigation { mode = Navigation.Mode.None };
+            uiButton.onClick.AddListener(() => Application.OpenURL(invite.AbsoluteUri));
 
             RectTransform textRow = CreateChild(button, "Label");
             var label = textRow.gameObject.AddComponent<TextMeshProUGUI>();
