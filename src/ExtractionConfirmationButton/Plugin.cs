@@ -50,7 +50,7 @@ public sealed class Plugin : BaseUnityPlugin
         {
             harmony.PatchAll(typeof(Plugin).Assembly);
             gameObject.AddComponent<BulbNetwork>();
-            Logger.LogInfo("Extraction Pull Bulb 1.0.1 loaded.");
+            Logger.LogInfo($"Extraction Pull Bulb {Version} loaded.");
         }
         catch (System.Exception exception)
         {
